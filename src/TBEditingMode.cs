@@ -1,0 +1,18 @@
+using Microsoft.Win32;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media.Effects;
+namespace LEDController
+{
+    /// <summary>
+    /// Mode of the text block editing canvas.
+    /// </summary>
+    public enum TBEditingMode
+    {
+        NONE,
+        DRAW,
+        EDIT
+    }
+
+}
