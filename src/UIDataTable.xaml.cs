@@ -142,6 +142,7 @@ namespace LEDController
                     {
                         CellDRAW = false;
 
+                        CtrlZX.BlockFrameCh = true;
                         MainWindow.Instance.VM.AddFrameAtPos(MainWindow.Instance.CRC.innerDic.Count);
                         CtrlZX.CtrlZXObj.VidTBComAdd(CommandType.TB,
                             new CommandTBAddColsAt(MainWindow.Instance.CRC.innerDic.Count - 1));

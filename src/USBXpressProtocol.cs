@@ -125,7 +125,7 @@ namespace LEDController
             // NullReferenceException, and an unknown protocol throws InvalidOperationException.
             switch (this.DeviceInfo.PatchingProtocol)
             {
-                case PatchingProtocol.AVR:
+                case PatchingProtocol.RunlineAVR:
                     result = await PatchFirmwareAVR(vm);
                     break;
                 case PatchingProtocol.RunlineSTM32:
