@@ -47,7 +47,7 @@ namespace LEDController
         private static extern int SI_FlushBuffers(IntPtr handle, byte flushTransmit, byte flushReceive);
 
         [DllImport(DllName)]
-        private static extern int SI_GetDriverVersion(ref uint version);
+        private static extern int SI_GetDriverVersion(ref uint high, ref uint low);
         #endregion
 
         private const uint DeviceNum = 0;
@@ -178,8 +178,8 @@ namespace LEDController
 
         public uint getDriverVersion()
         {
-            uint version = 0;
-            Check(Call(() => SI_GetDriverVersion(ref version)), "версия драйвера");
+            uint version = 0, low = 0;
+            Check(Call(() => SI_GetDriverVersion(ref version, ref low)), "версия драйвера");
             return version;
         }
 

@@ -445,10 +445,11 @@ SI_STATUS SI_FlushBuffers(void *handle, unsigned char flushTransmit, unsigned ch
     return SI_SUCCESS;
 }
 
-SI_STATUS SI_GetDriverVersion(DWORD *version)
+SI_STATUS SI_GetDriverVersion(DWORD *high, DWORD *low)
 {
-    if (!version)
+    if (!high || !low)
         return ERR_PARAM;
-    *version = 0x00010000;   /* 1.0 */
+    *high = 0x00010000;   /* 1.0 */
+    *low = 0;
     return SI_SUCCESS;
 }
