@@ -189,6 +189,8 @@ namespace LEDController
                 return;
             Griiid.EndEdit();
             var save = new MWSave { VM = VM, rowCount = CRC.Count, colCount = CRC.innerDic.Count };
+            // MWSave's own new VM resets the canvas mode; the shown VM's mode stands.
+            CanvasWithSelection.EditMode = VM.EMode;
             save.DT = new byte[save.rowCount * save.colCount * 3];
             for (int r = 0; r < save.rowCount; r++)
                 for (int c = 0; c < save.colCount; c++)
@@ -228,7 +230,16 @@ namespace LEDController
                 return;
             }
             Griiid.EndEdit();
+            // The device state is not saved: it stays as the connection has it.
+            ViewModelVideo old = VM;
             SetVM(save.VM);
+            VM.DevConnected = old.DevConnected;
+            VM.DevStat = old.DevStat;
+            VM.DevInfoVis = old.DevInfoVis;
+            VM.LoadBtnEnable = old.LoadBtnEnable;
+            VM.IsUpdateNeeded = old.IsUpdateNeeded;
+            // The collection's handler is not serialized; the setter attaches it again.
+            VM.Timings = VM.Timings;
             var table = new CRCTable(save.rowCount, save.colCount, new Tuple<byte, byte, byte>(0, 0, 0));
             for (int r = 0; r < save.rowCount; r++)
                 for (int c = 0; c < save.colCount; c++)

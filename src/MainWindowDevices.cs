@@ -126,7 +126,9 @@ namespace LEDController
             usb.ChannelBinds = VM.ChannelBinds.Select(b => b.ScenarioChannel).ToArray();
             usb.SCENARY = BuildScenary();
             VM.ScLoading = true;
+            IsEnabled = false;
             bool loaded = usb.TransmitionStart(LoopsRb.IsChecked == true, LoopsUpDown.Value ?? 0, time, VM.ChanCount, VM.FrameCount);
+            IsEnabled = true;
             VM.ScLoading = false;
             if (loaded)
                 MasterLoadUpdate(MasterLoadUpdateStates.LOADED);
@@ -139,6 +141,7 @@ namespace LEDController
             VM.PatchingProgress = 0;
             VM.IsUpdateNeeded = false;
             string error;
+            IsEnabled = false;
             try
             {
                 error = await usb.PatchFirmware(VM);
@@ -147,6 +150,7 @@ namespace LEDController
             {
                 error = ex.Message;
             }
+            IsEnabled = true;
             if (error != "")
             {
                 VM.IsUpdateNeeded = true;

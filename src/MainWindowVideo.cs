@@ -98,6 +98,8 @@ namespace LEDController
             wait.label_TOP.Text = "Получение данных из видео...";
             wait.progressBarMaximum = 100;
             wait.Show();
+            // Nothing else may touch the video until the work ends.
+            IsEnabled = false;
             var negotiator = new WorkProgressInteropNegotiator(
                 (percentage, message) => Dispatcher.BeginInvoke(new Action(() => wait.progressBarValue = percentage)),
                 () => wait.IsCancelled);
@@ -112,6 +114,7 @@ namespace LEDController
                 MessageBox.Show(this, ex.Message, "Ошибка чтения видео", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             GC.KeepAlive(negotiator);
+            IsEnabled = true;
             wait.Close();
             if (result != 0)
                 return;
@@ -132,6 +135,7 @@ namespace LEDController
             VM.OnPropertyChanged("FrameCount");
             VM.OnPropertyChanged("ChanCount");
             VM.OnPropertyChanged("TimingsCommon");
+            VM.OnPropertyChanged("ValGcStr");
             VM.ReadyToLoad = true;
         }
 

@@ -465,6 +465,9 @@ namespace LEDController
         {
             if (!(sender is MenuItem item))
                 return;
+            // The last frame is never deleted, so there is nothing to record.
+            if (MainWindow.Instance.CRC.innerDic.Count <= 1)
+                return;
 
             CtrlZX.BlockFrameCh = true;
             int _ind = ((ColumnManagerCell) item.TemplatedParent).ParentColumn.Index;
@@ -524,6 +527,9 @@ namespace LEDController
         private void RowHeader_Menu_DeleteFi_Click(object sender, RoutedEventArgs e)
         {
             if (!(sender is MenuItem item))
+                return;
+            // The last row is never deleted, so there is nothing to record.
+            if (MainWindow.Instance.CRC.Count <= 1)
                 return;
 
             CtrlZX.BlockFieldCh = true;

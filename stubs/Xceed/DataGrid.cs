@@ -96,6 +96,8 @@ namespace Xceed.Wpf.DataGrid
 
         void RebuildColumns()
         {
+            // A selection may point past the new columns.
+            SelectedCellRanges.Clear();
             columns.Clear();
             if (ColumnsSource != null)
                 foreach (var _ in ColumnsSource) columns.Add(new Column(columns.Count));
@@ -148,6 +150,8 @@ namespace Xceed.Wpf.DataGrid
         protected override void OnItemsChanged(NotifyCollectionChangedEventArgs e)
         {
             base.OnItemsChanged(e);
+            if (e.Action == NotifyCollectionChangedAction.Remove || e.Action == NotifyCollectionChangedAction.Reset)
+                SelectedCellRanges.Clear();
             // Renumber after the rows are laid out.
             if (refreshQueued) return;
             refreshQueued = true;
@@ -185,6 +189,14 @@ namespace Xceed.Wpf.DataGrid
         {
             EndEdit();
             editingCell = cell;
+        }
+
+        // Like the real grid, a click in the grid takes the keyboard focus from other controls.
+        protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
+        {
+            if (!IsKeyboardFocusWithin)
+                Focus();
+            base.OnPreviewMouseLeftButtonDown(e);
         }
 
         // Pushes the editor's pending values, then leaves edit mode. Safe to re-enter from a converter.
@@ -392,7 +404,7 @@ namespace Xceed.Wpf.DataGrid
 
         protected override void OnPreviewKeyDown(KeyEventArgs e)
         {
-            if (IsBeingEdited && (e.Key == Key.Enter || e.Key == Key.Escape))
+            if (IsBeingEdited && e.Key == Key.Enter)
             {
                 var grid = DataGridControl.GetParentDataGridControl(this);
                 if (grid != null) grid.EndEdit(); else LeaveEdit();
