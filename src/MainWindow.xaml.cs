@@ -41,6 +41,13 @@ namespace LEDController
             SetTable(new CRCTable(1, 1, new Tuple<byte, byte, byte>(0, 0, 0)));
 
             CanvasWithSelection.GetAllElementIsSelected().CollectionChanged += (s, e) => UpdateAdorners();
+            // A release anywhere in the grid, or outside it while captured, ends a paint or a drag.
+            Griiid.AddHandler(MouseLeftButtonUpEvent, new MouseButtonEventHandler((s, e) =>
+            {
+                UIDataTable.CellLMBD = false;
+                UIDataTable.CellDRAW = false;
+                Griiid.ReleaseMouseCapture();
+            }), true);
             Loaded += (s, e) => InitDevices();
         }
 

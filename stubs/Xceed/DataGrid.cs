@@ -61,6 +61,8 @@ namespace Xceed.Wpf.DataGrid
         {
             SelectedCellRanges = new ObservableCollection<SelectionCellRange>();
             SelectedCellRanges.CollectionChanged += (s, e) => RefreshRows();
+            // Like the real grid, a click in it takes the keyboard focus, after the cell's own handlers.
+            AddHandler(Mouse.MouseDownEvent, new MouseButtonEventHandler((s, e) => { if (!IsKeyboardFocusWithin) Focus(); }), true);
         }
 
         public ObservableCollection<SelectionCellRange> SelectedCellRanges { get; }
@@ -92,12 +94,38 @@ namespace Xceed.Wpf.DataGrid
             RebuildColumns();
         }
 
-        void OnColumnsChanged(object sender, NotifyCollectionChangedEventArgs e) => RebuildColumns();
+        // Columns change one at a time at the end, so only that column and its header change.
+        void OnColumnsChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            ShapeChanged();
+            if (e.Action == NotifyCollectionChangedAction.Add && e.NewStartingIndex == columns.Count)
+            {
+                columns.Add(new Column(columns.Count));
+                AddHeader(columns[columns.Count - 1]);
+            }
+            else if (e.Action == NotifyCollectionChangedAction.Remove && e.OldStartingIndex == columns.Count - 1)
+            {
+                columns.RemoveAt(columns.Count - 1);
+                header?.Children.RemoveAt(header.Children.Count - 1);
+            }
+            else RebuildColumns();
+        }
+
+        // Rows or columns moved: a selection or an open edit would point at other cells, so both go.
+        void ShapeChanged()
+        {
+            if (SelectedCellRanges.Count > 0) SelectedCellRanges.Clear();
+            var cell = editingCell;
+            if (cell == null) return;
+            editingCell = null;
+            foreach (var tb in Descendants<TextBox>(cell))
+                BindingOperations.GetBindingExpressionBase(tb, TextBox.TextProperty)?.UpdateTarget();
+            cell.LeaveEdit();
+        }
 
         void RebuildColumns()
         {
-            // A selection may point past the new columns.
-            SelectedCellRanges.Clear();
+            ShapeChanged();
             columns.Clear();
             if (ColumnsSource != null)
                 foreach (var _ in ColumnsSource) columns.Add(new Column(columns.Count));
@@ -110,11 +138,15 @@ namespace Xceed.Wpf.DataGrid
             if (header == null) return;
             header.Children.Clear();
             foreach (var c in columns)
-            {
-                var h = new ColumnManagerCell { Content = c.Index + 1 };
-                h.SetParentColumn(c);
-                header.Children.Add(h);
-            }
+                AddHeader(c);
+        }
+
+        void AddHeader(Column c)
+        {
+            if (header == null) return;
+            var h = new ColumnManagerCell { Content = c.Index + 1 };
+            h.SetParentColumn(c);
+            header.Children.Add(h);
         }
 
         internal Column GetColumn(int index) => index < columns.Count ? columns[index] : new Column(index);
@@ -150,8 +182,7 @@ namespace Xceed.Wpf.DataGrid
         protected override void OnItemsChanged(NotifyCollectionChangedEventArgs e)
         {
             base.OnItemsChanged(e);
-            if (e.Action == NotifyCollectionChangedAction.Remove || e.Action == NotifyCollectionChangedAction.Reset)
-                SelectedCellRanges.Clear();
+            ShapeChanged();
             // Renumber after the rows are laid out.
             if (refreshQueued) return;
             refreshQueued = true;
@@ -189,14 +220,6 @@ namespace Xceed.Wpf.DataGrid
         {
             EndEdit();
             editingCell = cell;
-        }
-
-        // Like the real grid, a click in the grid takes the keyboard focus from other controls.
-        protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
-        {
-            if (!IsKeyboardFocusWithin)
-                Focus();
-            base.OnPreviewMouseLeftButtonDown(e);
         }
 
         // Pushes the editor's pending values, then leaves edit mode. Safe to re-enter from a converter.

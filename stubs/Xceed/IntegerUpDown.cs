@@ -91,7 +91,12 @@ namespace Xceed.Wpf.Toolkit
             ShowValue();
         }
 
-        void Step(int sign) => Value = (Value ?? Minimum ?? 0) + sign * Increment;
+        void Step(int sign)
+        {
+            // A typed number counts before the step.
+            if (text != null) Commit();
+            Value = (Value ?? Minimum ?? 0) + sign * Increment;
+        }
 
         public override void OnApplyTemplate()
         {
