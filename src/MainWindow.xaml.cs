@@ -245,8 +245,6 @@ namespace LEDController
             VM.DevInfoVis = old.DevInfoVis;
             VM.LoadBtnEnable = old.LoadBtnEnable;
             VM.IsUpdateNeeded = old.IsUpdateNeeded;
-            // The collection's handler is not serialized; the setter attaches it again.
-            VM.Timings = VM.Timings;
             var table = new CRCTable(save.rowCount, save.colCount, new Tuple<byte, byte, byte>(0, 0, 0));
             for (int r = 0; r < save.rowCount; r++)
                 for (int c = 0; c < save.colCount; c++)

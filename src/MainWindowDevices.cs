@@ -42,11 +42,16 @@ namespace LEDController
                 VM.DevStat = "Неизвестное устройство" + (usb.FirmwareVersion != null ? ", прошивка " + usb.FirmwareVersion : "");
                 return;
             }
-            VM.DevStat = string.Format("{0}, прошивка {1}, номер {2}", usb.DeviceInfo.Name, usb.FirmwareVersion, usb.DeviceNumber);
+            ShowDeviceStatus();
             VM.DevNom = usb.DeviceNumber;
             VM.IsUpdateNeeded = usb.DeviceInfo.Firmware != null && usb.DeviceInfo.Firmware.Version > usb.FirmwareVersion.Minor;
             VM.LoadBtnEnable = true;
             MasterLoadUpdate(MasterLoadUpdateStates.CONNECTED);
+        }
+
+        private void ShowDeviceStatus()
+        {
+            VM.DevStat = string.Format("{0}, прошивка {1}, номер {2}", usb.DeviceInfo.Name, usb.FirmwareVersion, usb.DeviceNumber);
         }
 
         private void DisconnectDevice()
@@ -157,7 +162,7 @@ namespace LEDController
                 MessageBox.Show(this, error, "Ошибка обновления прошивки", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
-            VM.DevStat = string.Format("{0}, прошивка {1}, номер {2}", usb.DeviceInfo.Name, usb.FirmwareVersion, usb.DeviceNumber);
+            ShowDeviceStatus();
         }
     }
 }

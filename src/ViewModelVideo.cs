@@ -201,6 +201,8 @@ namespace LEDController
         [OnDeserialized]
         void InitAfterDeserialized( StreamingContext context ) { 
             CH8TextInit();
+            // The collection's handler is not serialized.
+            _Timings.CollectionChanged += TimingsChanged;
         }
 
         // When changing normal(rgb) mode and gray mode
