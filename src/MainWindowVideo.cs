@@ -90,7 +90,9 @@ namespace LEDController
 
             VideoFile file = VM.VidFile;
             double fps = VM.GetVideoWithFPS > 0 ? VM.GetVideoWithFPS : (double)file.FPS.nom / file.FPS.denom;
-            int frames = Math.Max(1, (int)(file.DurationTS.TotalSeconds * fps));
+            // Whole frames in Duration (100 ns units), counted in integers so none is lost to rounding.
+            int frames = Math.Max(1, (int)(VM.GetVideoWithFPS > 0 ? file.Duration * (ulong)VM.GetVideoWithFPS / 10000000UL
+                : file.Duration * file.FPS.nom / (file.FPS.denom * 10000000UL)));
             var data = new byte[frames * fields.Length * 3];
             bool gray = VM.Mode_0_RGB_1_Gray;
 

@@ -511,6 +511,7 @@ namespace LEDController
             OnPropertyChanged("TimingsMinDif");
             OnPropertyChanged("TimingsMaxDif");
             OnPropertyChanged("TimingsCommon");
+            OnPropertyChanged("ValGcStr");
         }
 
         public bool fTimingsChanged

@@ -238,6 +238,16 @@ namespace Xceed.Wpf.DataGrid
             cell.LeaveEdit();
         }
 
+        // Like the real grid, a press on any cell other than the one in edit ends the edit first.
+        protected override void OnPreviewMouseDown(MouseButtonEventArgs e)
+        {
+            var d = e.OriginalSource as DependencyObject;
+            while (d != null && !(d is Cell) && d != this)
+                d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
+            if (d is Cell && d != editingCell) EndEdit();
+            base.OnPreviewMouseDown(e);
+        }
+
         internal static IEnumerable<T> Descendants<T>(DependencyObject d) where T : DependencyObject
         {
             for (int i = 0; i < VisualTreeHelper.GetChildrenCount(d); i++)

@@ -121,7 +121,8 @@ namespace Xceed.Wpf.Toolkit
 
         void OnTextKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Enter) { Commit(); e.Handled = true; }
+            // Left unhandled, so that Enter also reaches the window's default button.
+            if (e.Key == Key.Enter) Commit();
         }
     }
 }
