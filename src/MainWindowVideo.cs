@@ -89,10 +89,10 @@ namespace LEDController
                 return;
 
             VideoFile file = VM.VidFile;
-            double fps = VM.GetVideoWithFPS > 0 ? VM.GetVideoWithFPS : (double)file.FPS.nom / file.FPS.denom;
+            var rate = VM.GetVideoWithFPS > 0 ? new NomDenom((uint)VM.GetVideoWithFPS, 1) : file.FPS;
+            double fps = (double)rate.nom / rate.denom;
             // Whole frames in Duration (100 ns units), counted in integers so none is lost to rounding.
-            int frames = Math.Max(1, (int)(VM.GetVideoWithFPS > 0 ? file.Duration * (ulong)VM.GetVideoWithFPS / 10000000UL
-                : file.Duration * file.FPS.nom / (file.FPS.denom * 10000000UL)));
+            int frames = Math.Max(1, (int)(file.Duration * rate.nom / (rate.denom * 10000000UL)));
             var data = new byte[frames * fields.Length * 3];
             bool gray = VM.Mode_0_RGB_1_Gray;
 
