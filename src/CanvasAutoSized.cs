@@ -139,10 +139,10 @@ namespace LEDController
             if (InternalChildren.Count == 0)
                 return new Size(1, 1);
 
-            // Throws if a child has no explicit Canvas.Left or Canvas.Top, because the unset value
-            // is NaN, not zero, and the cast does not fail but the sum goes to NaN.
-            double w = InternalChildren.OfType<System.Windows.UIElement>().Max(i => i.DesiredSize.Width + (double)i.GetValue(Canvas.LeftProperty));
-            double h = InternalChildren.OfType<System.Windows.UIElement>().Max(i => i.DesiredSize.Height + (double)i.GetValue(Canvas.TopProperty));
+            // An unset Canvas.Left or Canvas.Top is NaN; Canvas places such a child at 0, so it
+            // counts as 0 here.
+            double w = InternalChildren.OfType<System.Windows.UIElement>().Max(i => i.DesiredSize.Width + (double.IsNaN(Canvas.GetLeft(i)) ? 0 : Canvas.GetLeft(i)));
+            double h = InternalChildren.OfType<System.Windows.UIElement>().Max(i => i.DesiredSize.Height + (double.IsNaN(Canvas.GetTop(i)) ? 0 : Canvas.GetTop(i)));
             return new Size(w, h);
         }
     }

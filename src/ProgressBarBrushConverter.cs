@@ -89,7 +89,7 @@ namespace LEDController
                 }
                 translate.BeginAnimation(TranslateTransform.XProperty, anim);
                 brush.Transform = translate;
-                while (currentPoint + BrickWidth < offsetX)
+                while (currentPoint + BrickWidth < -start)
                 {
                     context.DrawRectangle(foreground, null, new Rect(start + currentPoint, 0.0, BrickWidth, height));
                     currentPoint += Step;

@@ -575,11 +575,12 @@ namespace LEDController
                 try
                 {
                     // SCENARY must be set before transmission. If it does not fit, the error is
-                    // shown and packets are still built from the truncated buffer.
+                    // shown and the upload fails.
                     SCENARY.CopyTo(temp_data, data_struct.Length + scn_struct.Length);
                 }
                 catch
                 {
+                    TRM_STATE = SEND_ERROR;
                     MessageBox.Show("Ошибка загрузки сценария.\nВозможно сценарий имеет слишком большой размер.");
                 }
                 
@@ -792,14 +793,20 @@ namespace LEDController
                 var version = GetResponseString("\r");
                 var match = new Regex("^soft:(\\d+)\\.(\\d+)$").Match(version);
                 if (!match.Success)
+                {
+                    StartDMX();
                     return;
+                }
 
                 // The major version is the model id, which is looked up in App.Devices.
                 this.FirmwareVersion = new Version(int.Parse(match.Groups[1].Value), int.Parse(match.Groups[2].Value));
 
                 this.DeviceInfo = App.Devices.AvailableDevices.FirstOrDefault(c => c.Id == FirmwareVersion.Major);
                 if (this.DeviceInfo == null)
+                {
+                    StartDMX();
                     return;
+                }
 
                 device.SendCommand("_getnumber");
                 byte dn;

@@ -767,8 +767,8 @@ namespace LEDController
         {
             get
             {
-                // The smallest timing is the most a negative shift can subtract.
-                return Timings.Min();
+                // The smallest timing is the most a negative shift can subtract; none gives 0.
+                return Timings.DefaultIfEmpty().Min();
             }
         }
 
@@ -778,7 +778,7 @@ namespace LEDController
             {
                 // This is the room left before the largest timing reaches 255. It is the upper
                 // bound for a positive shift.
-                return Convert.ToByte(255 - Timings.Max());
+                return Convert.ToByte(255 - Timings.DefaultIfEmpty().Max());
             }
         }
         /// <summary>
@@ -790,7 +790,9 @@ namespace LEDController
             get {
                 // The stored common timing is pulled into the range spanned by the current timings
                 // before it is returned. This keeps later shifts relative to values that actually
-                // exist.
+                // exist. With no timings the stored value is returned as it is.
+                if (Timings.Count == 0)
+                    return _TimingsCommon;
                 byte mx = Timings.Min();
                 byte mn = Timings.Max();
 
@@ -1113,7 +1115,7 @@ namespace LEDController
             set
             {
                 _isFile = value;
-                OnPropertyChanged("FileName");
+                OnPropertyChanged("isFile");
             }
         }
 
