@@ -73,7 +73,7 @@ namespace LEDController
             }
             // Editing ends even when nothing was parsed or written, so a rejected entry still
             // leaves edit mode.
-            MainWindow.Instance.Griiid.EndEdit();
+            MainWindow.Instance.TableGrid.EndEdit();
             return Binding.DoNothing;
         }
     }

@@ -28,7 +28,7 @@ namespace LEDController
         private const double Start = 5;
         private static readonly Tuple<byte, byte, byte> Black = new Tuple<byte, byte, byte>(0, 0, 0);
 
-        // MainWindow replaces the table through Griiid.ItemsSource and the VM through DataContext.
+        // MainWindow replaces the table through TableGrid.ItemsSource and the VM through DataContext.
         private static readonly DependencyPropertyDescriptor ItemsSourceDescriptor =
             DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, typeof(ItemsControl));
 
@@ -43,7 +43,7 @@ namespace LEDController
             InitializeComponent();
             Attach();
             MainWindow.Instance.DataContextChanged += MainWindow_DataContextChanged;
-            ItemsSourceDescriptor.AddValueChanged(MainWindow.Instance.Griiid, Griiid_ItemsSourceChanged);
+            ItemsSourceDescriptor.AddValueChanged(MainWindow.Instance.TableGrid, TableGrid_ItemsSourceChanged);
             Closed += EmulWND_Closed;
         }
 
@@ -51,7 +51,7 @@ namespace LEDController
         {
             closed = true;
             MainWindow.Instance.DataContextChanged -= MainWindow_DataContextChanged;
-            ItemsSourceDescriptor.RemoveValueChanged(MainWindow.Instance.Griiid, Griiid_ItemsSourceChanged);
+            ItemsSourceDescriptor.RemoveValueChanged(MainWindow.Instance.TableGrid, TableGrid_ItemsSourceChanged);
             Detach();
             // Removing the elements takes them out of CanvasAutoSized's static selection.
             EmulCanvas.Children.Clear();
@@ -62,7 +62,7 @@ namespace LEDController
             QueueAttach();
         }
 
-        private void Griiid_ItemsSourceChanged(object sender, EventArgs e)
+        private void TableGrid_ItemsSourceChanged(object sender, EventArgs e)
         {
             QueueAttach();
         }

@@ -42,11 +42,11 @@ namespace LEDController
 
             CanvasWithSelection.GetAllElementIsSelected().CollectionChanged += (s, e) => UpdateAdorners();
             // A release anywhere in the grid, or outside it while captured, ends a paint or a drag.
-            Griiid.AddHandler(MouseLeftButtonUpEvent, new MouseButtonEventHandler((s, e) =>
+            TableGrid.AddHandler(MouseLeftButtonUpEvent, new MouseButtonEventHandler((s, e) =>
             {
                 UIDataTable.CellLMBD = false;
                 UIDataTable.CellDRAW = false;
-                Griiid.ReleaseMouseCapture();
+                TableGrid.ReleaseMouseCapture();
             }), true);
             Loaded += (s, e) => InitDevices();
         }
@@ -67,8 +67,8 @@ namespace LEDController
         private void SetTable(CRCTable table)
         {
             CRC = table;
-            Griiid.ItemsSource = CRC;
-            Griiid.ColumnsSource = CRC.innerDic;
+            TableGrid.ItemsSource = CRC;
+            TableGrid.ColumnsSource = CRC.innerDic;
             lastFrameCount = VM.FrameCount;
             lastChanCount = VM.ChanCount;
             CtrlZXController.VidTBComReset(CommandType.TB);
@@ -110,13 +110,13 @@ namespace LEDController
                 return;
             if (e.Key == Key.Z)
             {
-                Griiid.EndEdit();
+                TableGrid.EndEdit();
                 CtrlZXController.VidTBComBack(CommandType.TB);
                 e.Handled = true;
             }
             else if (e.Key == Key.Y)
             {
-                Griiid.EndEdit();
+                TableGrid.EndEdit();
                 CtrlZXController.VidTBComApply(CommandType.TB);
                 e.Handled = true;
             }
@@ -157,7 +157,7 @@ namespace LEDController
         /// </summary>
         private void GradFill_Click(object sender, RoutedEventArgs e)
         {
-            IList<SelectionCellRange> sel = Griiid.SelectedCellRanges;
+            IList<SelectionCellRange> sel = TableGrid.SelectedCellRanges;
             if (sel.Count == 0)
                 return;
             int row = sel.Min(o => o.ItemRange.StartIndex), col = sel.Min(o => o.ColumnRange.StartIndex);
@@ -194,7 +194,7 @@ namespace LEDController
             var dlg = new SaveFileDialog { Filter = "Проект LED Controller (*.lcp)|*.lcp" };
             if (dlg.ShowDialog(this) != true)
                 return;
-            Griiid.EndEdit();
+            TableGrid.EndEdit();
             var save = new MWSave { VM = VM, rowCount = CRC.Count, colCount = CRC.innerDic.Count };
             // MWSave's own new VM resets the canvas mode; the shown VM's mode stands.
             CanvasWithSelection.EditMode = VM.EMode;
@@ -236,7 +236,7 @@ namespace LEDController
                 MessageBox.Show(this, ex.Message, "Ошибка открытия проекта", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
-            Griiid.EndEdit();
+            TableGrid.EndEdit();
             // The device state is not saved: it stays as the connection has it.
             ViewModelVideo old = VM;
             SetVM(save.VM);

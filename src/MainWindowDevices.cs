@@ -124,7 +124,7 @@ namespace LEDController
 
         private void LoadBtn_Click(object sender, RoutedEventArgs e)
         {
-            Griiid.EndEdit();
+            TableGrid.EndEdit();
             DateTime date = TimeDate.SelectedDate ?? DateTime.Today;
             var time = new DateTime(date.Year, date.Month, date.Day, TimeHour.Value ?? 0, TimeMinute.Value ?? 0, 0);
             usb.DeviceNumber = (byte)VM.DevNom;

@@ -255,7 +255,7 @@ namespace LEDController
         {
             if(Tags != null)
             {
-                MainWindow.Instance.Griiid.EndEdit();
+                MainWindow.Instance.TableGrid.EndEdit();
                 ObservableCollection<FieldTag> new_Tags = new ObservableCollection<FieldTag>();
                 for (int i = 0; i < Tags.Count; i++)
                     new_Tags.Add(new FieldTag(i * 3, Mode_0_RGB_1_Gray));
@@ -540,20 +540,20 @@ namespace LEDController
         /// Сохранить вертикальное\горизонтальное смещение
         /// окна с видом кадров.
         /// </summary>
-        public static void SaveVert(DataGridControl Griiid)
+        public static void SaveVert(DataGridControl grid)
         {
-            ScrollViewer S = UIDataTable.GetVisualChild<ScrollViewer>(Griiid);
+            ScrollViewer S = UIDataTable.GetVisualChild<ScrollViewer>(grid);
             if (S != null)
                 ViewModelVideo.Vert = S.VerticalOffset;
         }
-        public static void SaveHor(DataGridControl Griiid) {
-            ScrollViewer S = UIDataTable.GetVisualChild<ScrollViewer>(Griiid);
+        public static void SaveHor(DataGridControl grid) {
+            ScrollViewer S = UIDataTable.GetVisualChild<ScrollViewer>(grid);
             if (S != null)
                 ViewModelVideo.Hor = S.HorizontalOffset;
         }
-        public static void ApplyHorVert(DataGridControl Griiid, bool vert, bool hor)
+        public static void ApplyHorVert(DataGridControl grid, bool vert, bool hor)
         {
-            ScrollViewer Viewer = UIDataTable.GetVisualChild<ScrollViewer>(Griiid);
+            ScrollViewer Viewer = UIDataTable.GetVisualChild<ScrollViewer>(grid);
             if (Viewer != null)
             {
                 // The scroll is queued on the dispatcher at Render priority rather than applied at
@@ -653,7 +653,7 @@ namespace LEDController
                         MainWindow.Instance.CRC.AddRows(toAdd, new Tuple<byte, byte, byte>(0, 0, 0));
                         // Adding more than one row at once also resets the row selector pane.
                         if (toAdd > 1)
-                            MainWindow.Instance.Griiid.ResetRowSelectorPane();
+                            MainWindow.Instance.TableGrid.ResetRowSelectorPane();
                     }
                 }
                 else

@@ -76,7 +76,7 @@ namespace LEDController
         {
             if (Tags != null)
             {
-                MainWindow.Instance.Griiid.EndEdit();
+                MainWindow.Instance.TableGrid.EndEdit();
                 ObservableCollection<FieldTag> new_Tags = new ObservableCollection<FieldTag>();
                 for (int i = 0; i < Tags.Count; i++)
                     new_Tags.Add(new FieldTag(i, Mode_0_RGB_1_Gray));
