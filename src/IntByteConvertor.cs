@@ -6,7 +6,7 @@ namespace LEDController
     /// <summary>
     /// Gray cell editor: shows Item1 as an int, and writes back one value to all three channels.
     /// </summary>
-    public class ByteTurIntConverter : IValueConverter
+    public class ByteTupleIntConverter : IValueConverter
     {
         // Tuple<byte, byte, byte> => Int
         public object Convert(
