@@ -584,7 +584,6 @@ namespace LEDController
             
             _ChanCount += ChannelsPerColor;
             OnPropertyChanged("ChanCount");
-            return;
         }
 
         public void DeleteFieldAtPos(int ind)
@@ -793,13 +792,13 @@ namespace LEDController
                 // exist. With no timings the stored value is returned as it is.
                 if (Timings.Count == 0)
                     return _TimingsCommon;
-                byte mx = Timings.Min();
-                byte mn = Timings.Max();
+                byte mn = Timings.Min();
+                byte mx = Timings.Max();
 
-                if (_TimingsCommon < mx)
-                    _TimingsCommon = mx;
-                if (_TimingsCommon > mn)
+                if (_TimingsCommon < mn)
                     _TimingsCommon = mn;
+                if (_TimingsCommon > mx)
+                    _TimingsCommon = mx;
                 return _TimingsCommon;
             }
             set
@@ -810,7 +809,7 @@ namespace LEDController
                     _TimingsCommon = value;
                     return;
                 }
-                Int32 min = 0;
+                Int32 limit = 0;
                 // The shift is the difference from the current common value. It is clamped so that
                 // no timing leaves 0..255. For example, with timings {10, 40}, a common value of
                 // 20 and a request of 5, the shift is -15, clamped to -10. That gives timings {0,
@@ -819,16 +818,16 @@ namespace LEDController
 
                 if (corVal < 0)
                 {
-                    min = -TimingsMinDif; // Min (0-Timing[i]) where i in [0,1,...]=(0-Timings.Min);
-                    if (corVal < min)
-                        corVal = min;
+                    limit = -TimingsMinDif; // Min (0-Timing[i]) where i in [0,1,...]=(0-Timings.Min);
+                    if (corVal < limit)
+                        corVal = limit;
                 }
                 else
                     if( corVal > 0)
                     {
-                        min = TimingsMaxDif; // Min (255-Timing[i]) where i in [0,1,...]=(255-Timings.Max);
-                        if (corVal > min)
-                            corVal = min;
+                        limit = TimingsMaxDif; // Min (255-Timing[i]) where i in [0,1,...]=(255-Timings.Max);
+                        if (corVal > limit)
+                            corVal = limit;
                     }
                     else
                         return;
