@@ -50,11 +50,11 @@ namespace LEDController
             Byte R, G, B;
             if (IsGray)
             {
-                R = (Byte)values[2];
-                G = (Byte)values[3];
+                var wbMin = (Byte)values[2];
+                var wbMax = (Byte)values[3];
                 // Gray mode reads only Item1 of the tuple. The result indexes the 256-entry table,
                 // so it must stay within 0..255.
-                var V = UIDataTable.CalcFinalGrayValue(RGB.Item1, GValue, R, G);
+                var V = UIDataTable.CalcFinalGrayValue(RGB.Item1, GValue, wbMin, wbMax);
                 return GrayscaleBrushes[V];
             }
             else
@@ -75,7 +75,7 @@ namespace LEDController
         /// <summary>
         /// One-way only; the grid never writes a brush back.
         /// </summary>
-        public object[] ConvertBack(object valus, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
         {
             throw new NotImplementedException();
         }
@@ -95,9 +95,9 @@ namespace LEDController
                 return Binding.DoNothing;
 
             var RGB = values[0] as Tuple<byte, byte, byte>;
-            if (RGB.Item1 == 0d &&
-                RGB.Item2 == 0d &&
-                RGB.Item3 == 0d)
+            if (RGB.Item1 == 0 &&
+                RGB.Item2 == 0 &&
+                RGB.Item3 == 0)
             {
                 // A black cell always gets white text.
                 return Brushes.White;
@@ -107,9 +107,9 @@ namespace LEDController
             var GValue = (Double)values[1];
             if (IsGray)
             {
-                var r = (Byte)values[2];
-                var g = (Byte)values[3];
-                var col = UIDataTable.CalcFinalGrayValue(RGB.Item1, GValue, r, g);
+                var wbMin = (Byte)values[2];
+                var wbMax = (Byte)values[3];
+                var col = UIDataTable.CalcFinalGrayValue(RGB.Item1, GValue, wbMin, wbMax);
                 R = G = B = col;
             }
             else
@@ -126,7 +126,7 @@ namespace LEDController
                 return Brushes.White;
         }
 
-        public object[] ConvertBack(object valus, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
         {
             throw new NotImplementedException();
         }
@@ -146,9 +146,9 @@ namespace LEDController
                 return Binding.DoNothing;
 
             var RGB = values[0] as Tuple<byte, byte, byte>;
-            if (RGB.Item1 == 0d &&
-                RGB.Item2 == 0d &&
-                RGB.Item3 == 0d)
+            if (RGB.Item1 == 0 &&
+                RGB.Item2 == 0 &&
+                RGB.Item3 == 0)
             {
                 // Zero cells skip scaling and show a literal zero in the same format as the other
                 // cells.
@@ -159,10 +159,10 @@ namespace LEDController
 
             if (IsGray)
             {
-                Byte gr = (Byte)values[2];
-                Byte gg = (Byte)values[3];
+                Byte wbMin = (Byte)values[2];
+                Byte wbMax = (Byte)values[3];
                 return String.Format("{0}", UIDataTable.CalcFinalGrayValue(
-                    RGB.Item1, GValue, gr, gg));
+                    RGB.Item1, GValue, wbMin, wbMax));
             }
             else
             {

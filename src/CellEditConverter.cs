@@ -106,11 +106,8 @@ namespace LEDController
                     return Binding.DoNothing;
                 }
                 Tuple<byte, byte, byte> newval = new Tuple<byte, byte, byte>(b, b, b);
-                if (newval != null)
-                {
-                    MainWindow.Instance.CRC[MainWindow.CellEditInRow][MainWindow.CellEditInCol] =
-                        newval;
-                }
+                MainWindow.Instance.CRC[MainWindow.CellEditInRow][MainWindow.CellEditInCol] =
+                    newval;
             }
             return Binding.DoNothing;
         }

@@ -29,9 +29,9 @@ namespace LEDController
             if (values[0] == DependencyProperty.UnsetValue ||
                 values[1] == DependencyProperty.UnsetValue)
                 return Binding.DoNothing;
-            var mw = (bool)values[0];
+            var isGray = (bool)values[0];
             var showVal = (bool)values[1];
-            if (mw == false)
+            if (isGray == false)
             {
                 if (showVal == false)
                     return Rgb;
@@ -47,7 +47,7 @@ namespace LEDController
             }
         }
 
-        public object[] ConvertBack(object valus, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
         {
             throw new NotImplementedException();
         }

@@ -27,12 +27,12 @@ namespace LEDController
                     gv = values[2];
                     if (gv is byte)
                     {
-                        byte Gr = (byte)gv;
+                        byte wbMin = (byte)gv;
                         gv = values[3];
                         if (gv is byte)
                         {
-                            Byte Gg = (byte)gv;
-                            int ind = UIDataTable.CalcFinalGrayValue(vals.Item1, GValue, Gr, Gg);
+                            Byte wbMax = (byte)gv;
+                            int ind = UIDataTable.CalcFinalGrayValue(vals.Item1, GValue, wbMin, wbMax);
                             // The index is a byte-range gray value, so the 0..255 range must be
                             // covered by RadEmArray.
                             return EmulWND.RadEmArray[ind];
