@@ -80,7 +80,7 @@ namespace LEDController
                 // The list is cleared after the loop, because removing items during foreach would
                 // throw.
                 foreach (var el in _selectedItems)
-                    _SetElementIsSelected(el as DependencyObject, false);
+                    _SetElementIsSelected(el, false);
                 _selectedItems.Clear();
             }
         }
@@ -96,7 +96,7 @@ namespace LEDController
             if (_selectedItems != null)
             {
                 foreach (var el in _selectedItems)
-                    _SetElementIsSelected(el as DependencyObject, false);
+                    _SetElementIsSelected(el, false);
                 _selectedItems.Clear();
                 // Goes through the public setter so the new element is also added to the emptied
                 // list.
@@ -106,7 +106,7 @@ namespace LEDController
 
         public static readonly DependencyProperty BorderColorProperty =
             DependencyProperty.RegisterAttached("BorderColor", typeof(Brush),
-            typeof(CanvasAutoSized), new PropertyMetadata(new SolidColorBrush((Color)Color.FromArgb(0XFF, 0X80, 0X80, 0XFF))));
+            typeof(CanvasAutoSized), new PropertyMetadata(new SolidColorBrush(Color.FromArgb(0XFF, 0X80, 0X80, 0XFF))));
 
         public static void SetFieldColor(DependencyObject element, Brush value)
         {

@@ -93,7 +93,7 @@ namespace LEDController
                 // Only the flags are reset inside the loop; the list is cleared afterward so it is
                 // not modified while being enumerated.
                 foreach (var el in _selectedItems)
-                    _SetElementIsSelected(el as DependencyObject, false);
+                    _SetElementIsSelected(el, false);
                 _selectedItems.Clear();
             }
         }
@@ -108,7 +108,7 @@ namespace LEDController
             if (_selectedItems != null)
             {
                 foreach (var el in _selectedItems)
-                    _SetElementIsSelected(el as DependencyObject, false);
+                    _SetElementIsSelected(el, false);
                 _selectedItems.Clear();
                 SetElementIsSelected(element, true);
             }
@@ -121,7 +121,7 @@ namespace LEDController
             DependencyProperty.RegisterAttached(
             nameof(FieldColorProperty).Replace("Property", ""), typeof(Brush),
             typeof(CanvasWithSelection), new PropertyMetadata(
-                new SolidColorBrush((Color)Color.FromArgb(0X80,0XFF,0XFF,0XFF))
+                new SolidColorBrush(Color.FromArgb(0X80,0XFF,0XFF,0XFF))
                 ));
         public static void SetFieldColor(DependencyObject element, Brush value)
         {

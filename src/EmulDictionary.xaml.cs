@@ -32,8 +32,8 @@ namespace LEDController
                 {
                     var group = CanvasAutoSized.GetAllElementIsSelected();
 
-                    CanvasAutoSized.MaxLeft = (int)Convert.ToInt32(group.Min(o => Canvas.GetLeft(o as Control)));
-                    CanvasAutoSized.MaxTop = (int)Convert.ToInt32(group.Min(o => Canvas.GetTop(o as Control)));
+                    CanvasAutoSized.MaxLeft = Convert.ToInt32(group.Min(o => Canvas.GetLeft(o as Control)));
+                    CanvasAutoSized.MaxTop = Convert.ToInt32(group.Min(o => Canvas.GetTop(o as Control)));
                     // The preview has no video size here, so right and bottom get a fixed bound of
                     // 5000 and only left and top are limited by position.
                     CanvasAutoSized.MaxRight = 5000;

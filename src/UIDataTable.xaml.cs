@@ -24,14 +24,14 @@ namespace LEDController
             // Scales the full-white level and both thresholds by the same factor, so the
             // comparisons below are made in brightness-scaled units. Example: brightness 0.5, val
             // 200, min 20, max 180 gives val 100, min 10, max 90, and the result is white (127).
-            byte white = (byte)((double)255 * brightness_mul);
+            byte white = (byte)(255 * brightness_mul);
             byte black = 0;
 
             // The byte cast truncates toward zero; a brightness above 1 can push the product past
             // 255, and the unchecked cast then wraps.
-            val = (byte)((double)val * brightness_mul);
-            wb_min = (byte)((double)wb_min * brightness_mul);
-            wb_max = (byte)((double)wb_max * brightness_mul);
+            val = (byte)(val * brightness_mul);
+            wb_min = (byte)(wb_min * brightness_mul);
+            wb_max = (byte)(wb_max * brightness_mul);
 
             // The bounds are exclusive: a value equal to wb_min gives black, and a value equal to
             // wb_max gives white.
@@ -54,7 +54,7 @@ namespace LEDController
 
         public static byte CalcFinalValue(byte val, double brightness_mul)
         {
-            return (byte)((double)val * brightness_mul);
+            return (byte)(val * brightness_mul);
         }
 
         private void tb_GotFocus(object sender, RoutedEventArgs e)

@@ -113,10 +113,10 @@ namespace LEDController
                     // The Max values are the distances the group may move before an edge leaves
                     // the display. With the group spanning 10..90 on a 128-wide video, it may move
                     // 10 left and 38 right.
-                    CanvasWithSelection.MaxLeft = (int)Convert.ToInt32(group.Min(o => Canvas.GetLeft(o as Control)));
-                    CanvasWithSelection.MaxTop = (int)Convert.ToInt32(group.Min(o => Canvas.GetTop(o as Control)));
-                    CanvasWithSelection.MaxRight = viewModel.VidFile.Width - (int)Convert.ToInt32(group.Max(o => Canvas.GetLeft(o as Control) + (o as Control).Width));
-                    CanvasWithSelection.MaxBottom = viewModel.VidFile.Height - (int)Convert.ToInt32(group.Max(o => Canvas.GetTop(o as Control) + (o as Control).Height));
+                    CanvasWithSelection.MaxLeft = Convert.ToInt32(group.Min(o => Canvas.GetLeft(o as Control)));
+                    CanvasWithSelection.MaxTop = Convert.ToInt32(group.Min(o => Canvas.GetTop(o as Control)));
+                    CanvasWithSelection.MaxRight = viewModel.VidFile.Width - Convert.ToInt32(group.Max(o => Canvas.GetLeft(o as Control) + (o as Control).Width));
+                    CanvasWithSelection.MaxBottom = viewModel.VidFile.Height - Convert.ToInt32(group.Max(o => Canvas.GetTop(o as Control) + (o as Control).Height));
 
                     // Drag offsets restart at zero so the limits above apply from the group's
                     // current position.
