@@ -295,11 +295,11 @@ namespace LEDController
             // high 16 bits. The result is CRC-16 with polynomial 0x8005, zero initial value and no
             // final XOR.
             uint crc = 0;
-            for (int page = 0; page < data.Length; page += 2)
+            for (int pos = 0; pos < data.Length; pos += 2)
             {
                 // Each step folds in the next 16-bit big-endian word, so the length must be even;
                 // an odd length reads one byte past the end and throws IndexOutOfRangeException.
-                crc |= (uint)(data[page] << 8) | data[page + 1];
+                crc |= (uint)(data[pos] << 8) | data[pos + 1];
                 for (int n = 0; n < 16; n++)
                 {
                     var crcMSB = crc & 0x8000_0000;
@@ -774,7 +774,7 @@ namespace LEDController
         public Version FirmwareVersion { get; private set; }
 
         /// <summary>
-        /// Информация about DeviceModel подключённого устройства
+        /// Информация о модели подключённого устройства
         /// </summary>
         public DeviceInfo DeviceInfo { get; private set; }
 
