@@ -47,7 +47,7 @@ namespace LEDController
         }
 
         /// <summary>
-        /// Ctrl+Z or Ctrl+Y
+        /// Ctrl+Z
         /// </summary>
         /// <param name="type">命令集合类型</param>
         /// <returns>True表示操作成功，False表示无法操作</returns>
@@ -87,7 +87,7 @@ namespace LEDController
         }
 
         /// <summary>
-        /// Ctrl+Z or Ctrl+Y
+        /// Ctrl+Y
         /// </summary>
         /// <param name="type">命令集合类型</param>
         /// <returns>True表示操作成功，False表示无法操作</returns>

@@ -6,7 +6,7 @@ using System.Windows.Media.Effects;
 namespace LEDController
 {
     /// <summary>
-    /// Mode of the text block editing canvas.
+    /// Mode of the frame table: DRAW paints cells, EDIT selects them.
     /// </summary>
     public enum TBEditingMode
     {
