@@ -23,9 +23,9 @@ namespace LEDController
         {
             // After the drag the parent is measured again so it grows or shrinks to the new item
             // bounds.
-            var Parent = this.FindParent<CanvasAutoSized>();
-            Parent.InvalidateMeasure();
-            Parent.UpdateLayout();
+            var parent = this.FindParent<CanvasAutoSized>();
+            parent.InvalidateMeasure();
+            parent.UpdateLayout();
         }
 
         private void MoveThumb_DragDelta(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
